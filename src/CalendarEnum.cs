@@ -20,4 +20,12 @@ namespace System.Windows.Forms.Calendar
 		Quarterly,
 		SemiAnnually
 	}
+	/// <summary>
+	/// Where an appointment was sent; CalendarItem.EventApp holds the number as text.
+	/// </summary>
+	public enum Source
+	{
+		Google = 1,
+		Outlook = 2
+	}
 }

@@ -187,6 +187,7 @@ namespace System.Windows.Forms.Calendar
         public PushPull(PushPullArgs ppa1)
         {
             this.ppa1 = ppa1;
+            pCi = new CalendarItem(null);
             PreferredGoogleCalendar = ppa1.googleCalendarId;
             BelritecUser = ppa1.loggedInUser;
             outlookError = false;
@@ -310,7 +311,7 @@ namespace System.Windows.Forms.Calendar
 
                     if (js == null)
                     {
-                        Calendar.ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
+                        ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
                         ecs.ShowDialog();
                         switch (ecs.DialogResult)
                         {
@@ -411,7 +412,7 @@ namespace System.Windows.Forms.Calendar
 
                     if (js == null)
                     {
-                        Calendar.ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
+                        ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
                         ecs.ShowDialog();
                         switch (ecs.DialogResult)
                         {
@@ -643,7 +644,7 @@ namespace System.Windows.Forms.Calendar
                                            description = a.items.g.Description,
                                            location = a.items.g.Location,
                                            startdate = a.items.g.Start.Date == null ? a.items.g.Start.DateTime.Value : Convert.ToDateTime(a.items.g.Start.Date),
-                                           enddate = a.items.g.End.Date == null ? a.items.g.End.DateTime.Value : Convert.ToDateTime(a.items.g.End.Date),
+                                           enddate = a.items.g.End.Date == null ? a.items.g.End.DateTime.Value : Convert.ToDateTime(a.items.g.End.Date).AddSeconds(-1),
                                            eventId = a.items.a.EventId,
                                            eventApp = a.items.a.EventApp,
                                            apptcolor = FindGoogleEventColor(service.Colors, a.items.g.ColorId),
