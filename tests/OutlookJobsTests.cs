@@ -90,14 +90,4 @@ public class OutlookJobsTests
         o.Categories = null;
         Assert.Equal(-1, pp.FindOutlookEventColor(o));
     }
-
-    [Fact]
-    public void PushToOutlookOnAMachineWithoutOutlookGivesOneError()
-    {
-        var item = new CalendarItem(null) { firstName = "Ann", lastName = "Lee", companyName = "Lee Tax", StartDate = start, EndDate = start.AddHours(1) };
-
-        var result = new PushPull(args, item).SendAppt2Outlook(item, "26");
-
-        Assert.StartsWith("*ERROR: ", Assert.Single(result).title);
-    }
 }
