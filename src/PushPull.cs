@@ -255,8 +255,9 @@ namespace System.Windows.Forms.Calendar
                         },
                         scopes, "user", ct, new FileDataStore(BelritecUser));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    cred = Task.FromException<UserCredential>(ex);
                 }
 
             return cred;
@@ -294,7 +295,7 @@ namespace System.Windows.Forms.Calendar
             {
                 cred = UserCredential;
 
-                if (cred == null)
+                if (cred == null || service == null)
                 {
                     PushPull pp = new PushPull(ppa, pCi) { title = "*ERROR: Authorization timed out." };
                     List<PushPull> pp1 = new List<PushPull>() { pp };
@@ -610,6 +611,8 @@ namespace System.Windows.Forms.Calendar
         public void DeleteGoogleAppt(string eventid)
         {
             var service = GetCalendarService();
+            if (service == null)
+                throw new InvalidOperationException("Authorization timed out.");
             // Only events from today onward within the first 500 results are searched, so an older
             // event id is never deleted here.
             var json = Events(service, PreferredGoogleCalendar).ToList();
@@ -626,6 +629,8 @@ namespace System.Windows.Forms.Calendar
         {
             CalendarService service = GetCalendarService();
             List<PushPull> modifiedAppts = new List<PushPull>();
+            if (service == null)
+                return new List<PushPull>() { new PushPull(ppa, pCi) { title = "*ERROR: Authorization timed out." } };
             var events = Events(service, PreferredGoogleCalendar).ToList();
 
             // Appointments are paired with Google events by trimmed EventId. Appointments with no
@@ -673,6 +678,8 @@ namespace System.Windows.Forms.Calendar
 
             CalendarService service = GetCalendarService();
             List<PushPull> deletedAppts = new List<PushPull>();
+            if (service == null)
+                return new List<PushPull>() { new PushPull(ppa, pCi) { title = "*ERROR: Authorization timed out." } };
             var gevents = Events(service, PreferredGoogleCalendar, earliestDate).ToList();
 
             var gids = gevents

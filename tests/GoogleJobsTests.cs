@@ -25,6 +25,12 @@ public class GoogleJobsTests
         return new PushPullArgs { product = 1, loggedInUser = folder, googleCalendarId = "primary", nameOrder = (int)SchedulerDB.NameOrder.FL };
     }
 
+    // A scheduler with no Google sign-in store: the sign-in fails at once.
+    private static PushPullArgs NotSignedIn()
+    {
+        return new PushPullArgs { product = 1, googleCalendarId = "primary" };
+    }
+
     private static CalendarItem Item(string firstName, DateTime start, Color color = default(Color), string group = null)
     {
         return new CalendarItem(null)
@@ -142,6 +148,8 @@ public class GoogleJobsTests
         new PushPull(SignedIn()).DeleteGoogleAppt(item.EventId);
 
         Assert.Null(Stored(item.EventId));
+        // Without a sign-in the delete fails with the cause, not a null reference.
+        Assert.Equal("Authorization timed out.", Assert.Throws<InvalidOperationException>(() => new PushPull(NotSignedIn()).DeleteGoogleAppt(item.EventId)).Message);
     }
 
     [Fact]
@@ -154,6 +162,7 @@ public class GoogleJobsTests
         var changed = Assert.Single(new PushPull(SignedIn()).IsApptChangedInGoogle(new List<CalendarItem> { kept, edited }));
 
         Assert.Equal(new[] { edited.EventId, "Edited", "5 Moved Ave" }, new[] { changed.eventId, changed.firstName, changed.location });
+        Assert.Equal("*ERROR: Authorization timed out.", Assert.Single(new PushPull(NotSignedIn()).IsApptChangedInGoogle(new List<CalendarItem> { kept, edited })).title);
     }
 
     [Fact]
@@ -186,6 +195,9 @@ public class GoogleJobsTests
 
         Assert.True(deleted.deleted);
         Assert.Equal(42, deleted.recordNumber);
+        var failed = Assert.Single(new PushPull(NotSignedIn()).IsApptDeletedInGoogle(new List<CalendarItem> { old, gone }));
+        Assert.Equal("*ERROR: Authorization timed out.", failed.title);
+        Assert.False(failed.deleted);
     }
 
     [Fact]
