@@ -268,7 +268,7 @@ namespace System.Windows.Forms.Calendar
             get
             {
                 UserCredential cred = null;
-                var cred1 = Run(new[] { CalendarService.Scope.Calendar }, CancellationToken.None);
+                var credTask = Run(new[] { CalendarService.Scope.Calendar }, CancellationToken.None);
                 // Polls up to 120 times with a 300 ms sleep, which is about 36 seconds in all.
                 // Application.DoEvents keeps the form responsive while the browser authorisation
                 // runs. If the task has not completed by then, null is returned.
@@ -276,9 +276,9 @@ namespace System.Windows.Forms.Calendar
                 {
                     Application.DoEvents();
                     Thread.Sleep(300);
-                    if (cred1.IsCompleted)
+                    if (credTask.IsCompleted)
                     {
-                        cred = cred1.Result;
+                        cred = credTask.Result;
                         break;
                     }
                 }
@@ -308,9 +308,9 @@ namespace System.Windows.Forms.Calendar
                 {
                     var calendarItems = service.CalendarList.List().Execute().Items;
                     var items = new List<PushPull>();
-                    var js = calendarItems.Where(c => c.Id == PreferredGoogleCalendar).SingleOrDefault();
+                    var preferredCalendar = calendarItems.Where(c => c.Id == PreferredGoogleCalendar).SingleOrDefault();
 
-                    if (js == null)
+                    if (preferredCalendar == null)
                     {
                         ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
                         ecs.ShowDialog();
@@ -409,9 +409,9 @@ namespace System.Windows.Forms.Calendar
                 {
                     var calendarItems = service.CalendarList.List().Execute().Items;
                     var items = new List<PushPull>();
-                    var js = calendarItems.Where(c => c.Id.Equals(PreferredGoogleCalendar)).SingleOrDefault();
+                    var preferredCalendar = calendarItems.Where(c => c.Id.Equals(PreferredGoogleCalendar)).SingleOrDefault();
 
-                    if (js == null)
+                    if (preferredCalendar == null)
                     {
                         ExternalCalendarSelect ecs = new ExternalCalendarSelect(calendarItems);
                         ecs.ShowDialog();
@@ -615,12 +615,12 @@ namespace System.Windows.Forms.Calendar
                 throw new InvalidOperationException("Authorization timed out.");
             // Only events from today onward within the first 500 results are searched, so an older
             // event id is never deleted here.
-            var json = Events(service, PreferredGoogleCalendar).ToList();
-            foreach (var event1 in json)
+            var events = Events(service, PreferredGoogleCalendar).ToList();
+            foreach (var googleEvent in events)
             {
-                if (event1.Id == eventid.Trim())
+                if (googleEvent.Id == eventid.Trim())
                 {
-                    service.Events.Delete(PreferredGoogleCalendar, event1.Id).Execute();
+                    service.Events.Delete(PreferredGoogleCalendar, googleEvent.Id).Execute();
                 }
             }
         }
@@ -682,11 +682,11 @@ namespace System.Windows.Forms.Calendar
                 return new List<PushPull>() { new PushPull(ppa, pCi) { title = "*ERROR: Authorization timed out." } };
             var gevents = Events(service, PreferredGoogleCalendar, earliestDate).ToList();
 
-            var gids = gevents
+            var googleIds = gevents
               .Select(d => new PushPull { eventId = d.Id })
               .ToList(); // List of Google event ids
 
-            var cal_gIds = appts
+            var calendarIds = appts
             .Select(a => new PushPull()
             {
                 eventId = a.EventId.Trim(),
@@ -696,7 +696,7 @@ namespace System.Windows.Forms.Calendar
 
             // Except keeps local ids that are absent from the other side, compared through
             // DeletedApptsComparer. Only their record numbers are carried into the result.
-            var diff = cal_gIds.Except(gids, new DeletedApptsComparer()).ToList();
+            var diff = calendarIds.Except(googleIds, new DeletedApptsComparer()).ToList();
 
             deletedAppts
                 .AddRange(
@@ -741,8 +741,8 @@ namespace System.Windows.Forms.Calendar
         /// </summary>
         private string ConvertToGoogleColor(CalendarService service, Color apptColor, Color groupColor)
         {
-            string returnHtmlColor = default(string);
-            Color returnHtmlColor1 = apptColor;
+            string colorId = default(string);
+            Color targetColor = apptColor;
             string colorFound = null;
             // The largest possible RGB distance is sqrt(3·255²) ≈ 441.7, which is below 500, so
             // the first palette entry always sets colorFound and later entries replace it only
@@ -752,9 +752,9 @@ namespace System.Windows.Forms.Calendar
             // With no own colour and no group, null is returned, so the event is sent without a
             // ColorId. A group appointment without its own colour takes the group colour instead.
             if (apptColor.IsEmpty && String.IsNullOrEmpty(groupguid))
-                return returnHtmlColor;
+                return colorId;
             else if (!String.IsNullOrEmpty(groupguid) && apptColor.IsEmpty)
-                returnHtmlColor1 = groupColor;
+                targetColor = groupColor;
 
             // Both lists are built from separate Colors.Get calls. The hex of the winning colour
             // is matched back to its key by comparing it with each Background string.
@@ -764,16 +764,16 @@ namespace System.Windows.Forms.Calendar
 
             foreach (var clr in gcolors)
             {
-                var aSq = Math.Pow(clr.R - returnHtmlColor1.R, 2);
-                var bSq = Math.Pow(clr.G - returnHtmlColor1.G, 2);
-                var cSq = Math.Pow(clr.B - returnHtmlColor1.B, 2);
+                var aSq = Math.Pow(clr.R - targetColor.R, 2);
+                var bSq = Math.Pow(clr.G - targetColor.G, 2);
+                var cSq = Math.Pow(clr.B - targetColor.B, 2);
 
                 //Using formula distance = cSquareRoot((a - x) ^ 2 + (b - y) ^ 2 + (c - z) ^ 2)
-                var rYin = Math.Sqrt(aSq + bSq + cSq);
+                var distance = Math.Sqrt(aSq + bSq + cSq);
 
-                if (rYin < threshold)
+                if (distance < threshold)
                 {
-                    threshold = rYin;
+                    threshold = distance;
                     colorFound = CalendarColorTable.ToHex(clr);
                 }
             }
@@ -788,7 +788,7 @@ namespace System.Windows.Forms.Calendar
                 }
             }
 
-            return returnHtmlColor;
+            return colorId;
         }
         #endregion GOOGLE
 
@@ -814,7 +814,7 @@ namespace System.Windows.Forms.Calendar
         {
             // The id is the first two digits of the current year, then taxyear, then the record
             // number. For example, a year starting "20", taxyear "23" and record 15 give "202315".
-            string randomId = string.Format("{0}{1}{2}", DateTime.Now.Year.ToString().Substring(0, 2), taxyear, ci.recordNumber);
+            string outlookId = string.Format("{0}{1}{2}", DateTime.Now.Year.ToString().Substring(0, 2), taxyear, ci.recordNumber);
 
             Microsoft.Office.Interop.Outlook.AppointmentItem cal;
 
@@ -829,7 +829,7 @@ namespace System.Windows.Forms.Calendar
 
             // The assignment stores the id in a new text user property and also returns it as the
             // EventId.
-            ci.EventId = (string)(cal.UserProperties.Add(apptId, OlUserPropertyType.olText, Type.Missing, Type.Missing).Value = Convert.ToString(randomId));
+            ci.EventId = (string)(cal.UserProperties.Add(apptId, OlUserPropertyType.olText, Type.Missing, Type.Missing).Value = Convert.ToString(outlookId));
 
             ci.EventApp = Convert.ToString((int)Source.Outlook);
 
@@ -849,9 +849,9 @@ namespace System.Windows.Forms.Calendar
                 return false;
             }
 
-            var appts1 = appts.Cast<AppointmentItem>().ToList();
+            var apptItems = appts.Cast<AppointmentItem>().ToList();
 
-            foreach (AppointmentItem cal in appts1)
+            foreach (AppointmentItem cal in apptItems)
             {
                 // The restricted result is checked again against the property value before the
                 // property is removed.
@@ -873,9 +873,9 @@ namespace System.Windows.Forms.Calendar
                 return false;
             }
 
-            var appts1 = appts.Cast<AppointmentItem>().ToList();
+            var apptItems = appts.Cast<AppointmentItem>().ToList();
 
-            foreach (AppointmentItem cal in appts1)
+            foreach (AppointmentItem cal in apptItems)
             {
                 if (Equals(ci.EventId.Trim(), cal.UserProperties.Find(apptId, Type.Missing).Value))
                 {
@@ -1103,12 +1103,12 @@ namespace System.Windows.Forms.Calendar
                     var cSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.B) - groupColor.B, 2);
 
                     //Using formula distance = cSquareRoot((a - x) ^ 2 + (b - y) ^ 2 + (c - z) ^ 2)
-                    var rYin = Math.Sqrt(aSq + bSq + cSq);
+                    var distance = Math.Sqrt(aSq + bSq + cSq);
 
-                    if (rYin < threshold)
+                    if (distance < threshold)
                     {
                         Console.Write(rdRow.imageRgb);
-                        threshold = rYin;
+                        threshold = distance;
                         htmlColor = CalendarColorTable.ToHex(rdRow.imageRgb);
                         index = rdRow.imageIndex;
                     }
@@ -1152,30 +1152,30 @@ namespace System.Windows.Forms.Calendar
 
         private Items GetAppointmentsWithID(Folder folder, string apptId)
         {
-            Items items1;
+            Items restrictItems;
             Items items = folder.Items;
             items.IncludeRecurrences = true;
             string saveFilter = "[" + apptId + "] > '0'";
-            items1 = items.Restrict(saveFilter);
+            restrictItems = items.Restrict(saveFilter);
 
-            return (items1.Count > 0) ? items1 : null;
+            return (restrictItems.Count > 0) ? restrictItems : null;
         }
 
         private Items GetAppointmentsByID(Folder folder, string apptId, string eventId)
         {
             try
             {
-                Items items1;
+                Items restrictItems;
                 Items items = folder.Items;
                 items.IncludeRecurrences = true;
                 // Single quotes are doubled so an id containing a quote stays a valid string in
                 // the Restrict filter. A null id searches for the empty string.
                 string saveFilter = "[" + apptId + "] = '" + (eventId ?? string.Empty).Replace("'", "''") + "'";
-                items1 = items.Restrict(saveFilter);
+                restrictItems = items.Restrict(saveFilter);
 
                 // Both an empty result and any error return null, and callers treat null as
                 // nothing found.
-                return (items1.Count > 0) ? items1 : null;
+                return (restrictItems.Count > 0) ? restrictItems : null;
             }
             catch
             {
@@ -1226,11 +1226,11 @@ namespace System.Windows.Forms.Calendar
               .OrderBy(b => b.UserProperties.Find(apptId, Type.Missing).Value)
               .ToList(); // List of Outlook Appts
 
-            var gids = outlookAppts
+            var outlookIds = outlookAppts
               .Select(x => new PushPull() { eventId = x.UserProperties.Find(apptId, Type.Missing).Value })
-              .ToList(); // List of Calendar appts with eventIds
+              .ToList(); // List of Outlook event ids
 
-            var cal_gIds = appts
+            var calendarIds = appts
               .Select(x => new PushPull()
               {
                   eventId = x.EventId.Trim(),
@@ -1238,7 +1238,7 @@ namespace System.Windows.Forms.Calendar
               })
               .ToList(); // List of calendar event ids paired with recordNumber.
 
-            var diff = cal_gIds.Except(gids, new DeletedApptsComparer()).ToList();
+            var diff = calendarIds.Except(outlookIds, new DeletedApptsComparer()).ToList();
 
             deletedAppts
                 .AddRange(
@@ -1304,11 +1304,11 @@ namespace System.Windows.Forms.Calendar
 
         private int isColorChangedOutlook(AppointmentItem app, int apptcolor, string groupguid, Color groupColor)
         {
-            int aupcolorid = default(int);
+            int nearestColorArgb = default(int);
             double threshold = 500.0;
             Color htmlColor;
             htmlColor = default(Color);
-            int addColor = default(int);
+            int categoryColorArgb = default(int);
 
             // Group appointments without their own colour compare the file colour nearest the
             // group colour with the file colour of the item's category index. If they are equal
@@ -1323,13 +1323,13 @@ namespace System.Windows.Forms.Calendar
                     var cSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.B) - groupColor.B, 2);
 
                     //Using formula distance = cSquareRoot((a - x) ^ 2 + (b - y) ^ 2 + (c - z) ^ 2)
-                    var rYin = Math.Sqrt(aSq + bSq + cSq);
+                    var distance = Math.Sqrt(aSq + bSq + cSq);
 
-                    if (rYin < threshold)
+                    if (distance < threshold)
                     {
-                        threshold = rYin;
+                        threshold = distance;
                         htmlColor = rdRow.imageRgb;
-                        aupcolorid = htmlColor.ToArgb();
+                        nearestColorArgb = htmlColor.ToArgb();
                     }
                 }
 
@@ -1339,12 +1339,12 @@ namespace System.Windows.Forms.Calendar
                     // because the loop does not stop at the first match.
                     if (rdRow.imageIndex == FindOutlookEventColor(app))
                     {
-                        addColor = rdRow.imageRgb.ToArgb();
+                        categoryColorArgb = rdRow.imageRgb.ToArgb();
                     }
                 }
-                if (aupcolorid == addColor)
+                if (nearestColorArgb == categoryColorArgb)
                 {
-                    return addColor = 0;
+                    return categoryColorArgb = 0;
                 }
             }
             else
@@ -1364,14 +1364,14 @@ namespace System.Windows.Forms.Calendar
                             if (rdRow.imageIndex == (int)c.Color)
                             {
                                 htmlColor = rdRow.imageRgb;
-                                return addColor = htmlColor.ToArgb();
+                                return categoryColorArgb = htmlColor.ToArgb();
                             }
                         }
                     }
                 }
             }
 
-            return addColor;
+            return categoryColorArgb;
         }
         #endregion OUTLOOK
 
@@ -1412,7 +1412,7 @@ namespace System.Windows.Forms.Calendar
 
         #region GENERAL
         /// <summary>
-        /// Despite its name, this returns true when a difference was found. eqFlag starts true in
+        /// Despite its name, this returns true when a difference was found. The result starts true in
         /// every branch, and only the innermost test of a fully matching appointment can turn it
         /// false. "2" selects the Outlook comparison and "1" the Google one; any other EventApp
         /// leaves the result false. The caller keeps the pairs for which this returns true as
@@ -1420,7 +1420,7 @@ namespace System.Windows.Forms.Calendar
         /// </summary>
         public bool IsEqual(SubjectLine subjLine = null, CalendarItem appt = null, AppointmentItem outlookAppt = null, Event googleAppt = null, CalendarService service = null)
         {
-            var eqFlag = false;
+            var changed = false;
             switch (appt.EventApp)
             {
                 case "2":
@@ -1432,20 +1432,20 @@ namespace System.Windows.Forms.Calendar
                         case "F":
                         case "T":
                         case "E":
-                            eqFlag = true;
+                            changed = true;
                             // Each nested if must pass before the next field is looked at, so a
                             // single mismatch on location, subject, body, start or end leaves
-                            // eqFlag true. Only when all of them match does the colour comparison
+                            // changed true. Only when all of them match does the colour comparison
                             // decide the result.
                             if (!(((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()))
                                 && !(AllNames(appt.firstName, appt.lastName, appt.companyName) != subjLine.OSubject))
                                 if (!(((appt.comment == null) ? string.Empty : appt.comment.Trim()) != ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty))
                                     && !(appt.StartDate != outlookAppt.Start)) // Start times need to match
                                     if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
-                                        eqFlag = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
+                                        changed = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
                             break;
                         default:
-                            eqFlag = true;
+                            changed = true;
                             if (appt.imported)
                             {
                                 // For imported appointments an empty local comment counts as equal
@@ -1457,7 +1457,7 @@ namespace System.Windows.Forms.Calendar
                                     if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
                                         if ((appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor))
                                             && !(appt.companyName.Trim() != subjLine.Cname))
-                                            eqFlag = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()) ? true : false;
+                                            changed = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()) ? true : false;
                             }
                             else
                             {
@@ -1466,7 +1466,7 @@ namespace System.Windows.Forms.Calendar
                                     if (!(((appt.comment == null) ? string.Empty : appt.comment.Trim()) != ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty))
                                         && !(appt.StartDate != outlookAppt.Start)) // Start times need to match
                                         if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
-                                            eqFlag = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
+                                            changed = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
                             }
                             break;
                     }
@@ -1480,7 +1480,7 @@ namespace System.Windows.Forms.Calendar
                         case "F":
                         case "T":
                         case "E":
-                            eqFlag = true;
+                            changed = true;
                             // The Google comparison uses plain string inequality with no trimming
                             // or null folding, so a null on one side and an empty string on the
                             // other count as a change.
@@ -1491,17 +1491,17 @@ namespace System.Windows.Forms.Calendar
                                 && !(appt.comment != googleAppt.Description))
                                 if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
                                     if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
-                                        eqFlag = iscolorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
+                                        changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             break;
                         default:
-                            eqFlag = true;
+                            changed = true;
                             if (appt.imported)
                             {
                                 if (!(appt.companyName != subjLine.Cname)
                                     && !(appt.comment != googleAppt.Description))
                                     if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
                                         if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
-                                            eqFlag = iscolorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
+                                            changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             }
                             else
                             {
@@ -1511,13 +1511,13 @@ namespace System.Windows.Forms.Calendar
                                 && !(appt.comment != googleAppt.Description))
                                     if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
                                         if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
-                                            eqFlag = iscolorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
+                                            changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             }
                             break;
                     }
                     break;
             }
-            return eqFlag;
+            return changed;
         }
 
         /// <summary>
@@ -1525,7 +1525,7 @@ namespace System.Windows.Forms.Calendar
         /// Google reports a non-null ColorId. If a local id is present, the result is always false,
         /// whatever Google holds.
         /// </summary>
-        private bool iscolorChangedGoogle(string googlecolorid, string colorId)
+        private bool isColorChangedGoogle(string googlecolorid, string colorId)
         {
             if (String.IsNullOrWhiteSpace(googlecolorid))
             {
