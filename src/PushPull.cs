@@ -394,8 +394,7 @@ namespace System.Windows.Forms.Calendar
             try
             {
                 CalendarService service = GetCalendarService();
-                UserCredential cred;
-                cred = UserCredential;
+                UserCredential cred = UserCredential;
                 // All three are checked before any calendar call, because the service is null when
                 // authorisation timed out.
                 if (cred == null || service == null || cred.Token.AccessToken == null)
@@ -512,8 +511,7 @@ namespace System.Windows.Forms.Calendar
 
         public Color FindGoogleCalendarColor(ColorsResource colorsResource, string colorid)
         {
-            Color returnColor;
-            returnColor = default(Color);
+            Color returnColor = default(Color);
             // Google Colors
             var colors = colorsResource.Get().Execute();
             foreach (var colorGrp in colors.Calendar)
@@ -528,8 +526,7 @@ namespace System.Windows.Forms.Calendar
 
         public Color FindGoogleEventColor(ColorsResource colorsResource, string colorid)
         {
-            Color returnColor;
-            returnColor = default(Color);
+            Color returnColor = default(Color);
             // Google Colors
             var colors = colorsResource.Get().Execute();
             foreach (var colorGrp in colors.Event__)
@@ -944,8 +941,7 @@ namespace System.Windows.Forms.Calendar
                 app.Send();
                 app.Close(OlInspectorClose.olDiscard);
 
-                List<PushPull> exported = ExportedOutlookList(app);
-                return exported;
+                return ExportedOutlookList(app);
             }
             catch (System.Exception e)
             {
@@ -1152,11 +1148,10 @@ namespace System.Windows.Forms.Calendar
 
         private Items GetAppointmentsWithID(Folder folder, string apptId)
         {
-            Items restrictItems;
             Items items = folder.Items;
             items.IncludeRecurrences = true;
             string saveFilter = "[" + apptId + "] > '0'";
-            restrictItems = items.Restrict(saveFilter);
+            Items restrictItems = items.Restrict(saveFilter);
 
             return (restrictItems.Count > 0) ? restrictItems : null;
         }
@@ -1165,13 +1160,12 @@ namespace System.Windows.Forms.Calendar
         {
             try
             {
-                Items restrictItems;
                 Items items = folder.Items;
                 items.IncludeRecurrences = true;
                 // Single quotes are doubled so an id containing a quote stays a valid string in
                 // the Restrict filter. A null id searches for the empty string.
                 string saveFilter = "[" + apptId + "] = '" + (eventId ?? string.Empty).Replace("'", "''") + "'";
-                restrictItems = items.Restrict(saveFilter);
+                Items restrictItems = items.Restrict(saveFilter);
 
                 // Both an empty result and any error return null, and callers treat null as
                 // nothing found.
@@ -1290,15 +1284,13 @@ namespace System.Windows.Forms.Calendar
 
         private SubjectLine GetOutlookSubject(AppointmentItem o)
         {
-            SubjectLine ret;
-            SubjectLine ret1 = new SubjectLine();
+            SubjectLine ret = new SubjectLine();
             // Find is called with the custom-property flag, and a null value is read as an empty
             // string.
-            ret1.Fname = o.UserProperties.Find(apptFirstName, true).Value == null ? string.Empty : o.UserProperties.Find(apptFirstName, true).Value;
-            ret1.Lname = o.UserProperties.Find(apptLastName, true).Value == null ? string.Empty : o.UserProperties.Find(apptLastName, true).Value;
-            ret1.Cname = o.UserProperties.Find(apptCompanyName, true).Value == null ? string.Empty : o.UserProperties.Find(apptCompanyName, true).Value;
-            ret1.OSubject = o.Subject.TrimEnd() == null ? string.Empty : o.Subject.TrimEnd();
-            ret = ret1;
+            ret.Fname = o.UserProperties.Find(apptFirstName, true).Value == null ? string.Empty : o.UserProperties.Find(apptFirstName, true).Value;
+            ret.Lname = o.UserProperties.Find(apptLastName, true).Value == null ? string.Empty : o.UserProperties.Find(apptLastName, true).Value;
+            ret.Cname = o.UserProperties.Find(apptCompanyName, true).Value == null ? string.Empty : o.UserProperties.Find(apptCompanyName, true).Value;
+            ret.OSubject = o.Subject.TrimEnd() == null ? string.Empty : o.Subject.TrimEnd();
             return ret;
         }
 
@@ -1306,8 +1298,7 @@ namespace System.Windows.Forms.Calendar
         {
             int nearestColorArgb = default(int);
             double threshold = 500.0;
-            Color htmlColor;
-            htmlColor = default(Color);
+            Color htmlColor = default(Color);
             int categoryColorArgb = default(int);
 
             // Group appointments without their own colour compare the file colour nearest the
@@ -1344,7 +1335,7 @@ namespace System.Windows.Forms.Calendar
                 }
                 if (nearestColorArgb == categoryColorArgb)
                 {
-                    return categoryColorArgb = 0;
+                    return 0;
                 }
             }
             else
@@ -1364,7 +1355,7 @@ namespace System.Windows.Forms.Calendar
                             if (rdRow.imageIndex == (int)c.Color)
                             {
                                 htmlColor = rdRow.imageRgb;
-                                return categoryColorArgb = htmlColor.ToArgb();
+                                return htmlColor.ToArgb();
                             }
                         }
                     }
