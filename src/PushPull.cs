@@ -155,13 +155,13 @@ namespace System.Windows.Forms.Calendar
             }
             catch (Exception ex)
             {
-                MessageBox.Show("*ERROR: " + ex.Message.ToString(), "Belritec Scheduler", MessageBoxButtons.OK,
+                MessageBox.Show("*ERROR: " + ex.Message, "Belritec Scheduler", MessageBoxButtons.OK,
                     MessageBoxIcon.Hand);
             }
 
             // Product 2 is the only one that opens the Outlook calendar folder. On failure
             // outlookError is set and OpenOutlook stays null.
-            if (ppa.product == 2)
+            if (ppa.product == (int)Source.Outlook)
             {
                 try
                 {
@@ -192,7 +192,7 @@ namespace System.Windows.Forms.Calendar
             BelritecUser = ppa1.loggedInUser;
             outlookError = false;
 
-            if (ppa1.product == 2)
+            if (ppa1.product == (int)Source.Outlook)
             {
                 try
                 {
@@ -475,7 +475,7 @@ namespace System.Windows.Forms.Calendar
             }
         }
 
-        private List<PushPull> ImportedGoogleList(IEnumerable<Event> events, Google.Apis.Calendar.v3.ColorsResource colorsResource)
+        private List<PushPull> ImportedGoogleList(IEnumerable<Event> events, ColorsResource colorsResource)
         {
             List<PushPull> items = new List<PushPull>();
 
@@ -826,7 +826,7 @@ namespace System.Windows.Forms.Calendar
 
             // The assignment stores the id in a new text user property and also returns it as the
             // EventId.
-            ci.EventId = (string)(cal.UserProperties.Add(apptId, OlUserPropertyType.olText, Type.Missing, Type.Missing).Value = Convert.ToString(outlookId));
+            ci.EventId = (string)(cal.UserProperties.Add(apptId, OlUserPropertyType.olText, Type.Missing, Type.Missing).Value = outlookId);
 
             ci.EventApp = Convert.ToString((int)Source.Outlook);
 
@@ -999,7 +999,7 @@ namespace System.Windows.Forms.Calendar
                     location = (appt.Location == null) ? "" : appt.Location,
                     starttime = appt.Start.Hour.ToString("00") + appt.Start.Minute.ToString("00"),
                     startdate = appt.Start,
-                    enddate = appt.Start.AddMinutes(((double)appt.Duration)),
+                    enddate = appt.Start.AddMinutes(appt.Duration),
                     description = (appt.Body == null) ? string.Empty : appt.Body,
                     eventId = appt.UserProperties.Find(apptId, true).Value,
                     eventApp = Convert.ToString((int)Source.Outlook)
@@ -1031,7 +1031,7 @@ namespace System.Windows.Forms.Calendar
                                 starttime = app.Start.Hour.ToString("00") +
                                             app.Start.Minute.ToString("00"),
                                 startdate = app.Start,
-                                enddate = app.AllDayEvent ? app.End.AddSeconds(-1) : app.Start.AddMinutes(((double)app.Duration)),
+                                enddate = app.AllDayEvent ? app.End.AddSeconds(-1) : app.Start.AddMinutes(app.Duration),
                                 description = app.Body,
                                 apptcolor = Color.Empty,
                                 apptcolorid = FindOutlookEventColor(app),
@@ -1094,9 +1094,9 @@ namespace System.Windows.Forms.Calendar
                 // distance of about 441.7, so the first row is always accepted.
                 foreach (SchedulerColors rdRow in new FileHelperEngine(typeof(SchedulerColors)).ReadFile(colorsFile.FullName))
                 {
-                    var aSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.R) - groupColor.R, 2);
-                    var bSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.G) - groupColor.G, 2);
-                    var cSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.B) - groupColor.B, 2);
+                    var aSq = Math.Pow(rdRow.imageRgb.R - groupColor.R, 2);
+                    var bSq = Math.Pow(rdRow.imageRgb.G - groupColor.G, 2);
+                    var cSq = Math.Pow(rdRow.imageRgb.B - groupColor.B, 2);
 
                     //Using formula distance = cSquareRoot((a - x) ^ 2 + (b - y) ^ 2 + (c - z) ^ 2)
                     var distance = Math.Sqrt(aSq + bSq + cSq);
@@ -1309,9 +1309,9 @@ namespace System.Windows.Forms.Calendar
                 // Previous exported appointments that were exported as list.
                 foreach (SchedulerColors rdRow in new FileHelperEngine(typeof(SchedulerColors)).ReadFile(colorsFile.FullName))
                 {
-                    var aSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.R) - groupColor.R, 2);
-                    var bSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.G) - groupColor.G, 2);
-                    var cSq = Math.Pow(Convert.ToDouble(rdRow.imageRgb.B) - groupColor.B, 2);
+                    var aSq = Math.Pow(rdRow.imageRgb.R - groupColor.R, 2);
+                    var bSq = Math.Pow(rdRow.imageRgb.G - groupColor.G, 2);
+                    var cSq = Math.Pow(rdRow.imageRgb.B - groupColor.B, 2);
 
                     //Using formula distance = cSquareRoot((a - x) ^ 2 + (b - y) ^ 2 + (c - z) ^ 2)
                     var distance = Math.Sqrt(aSq + bSq + cSq);
