@@ -1428,12 +1428,12 @@ namespace System.Windows.Forms.Calendar
                             // single mismatch on location, subject, body, start or end leaves
                             // changed true. Only when all of them match does the colour comparison
                             // decide the result.
-                            if (!(((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()))
-                                && !(AllNames(appt.firstName, appt.lastName, appt.companyName) != subjLine.OSubject))
-                                if (!(((appt.comment == null) ? string.Empty : appt.comment.Trim()) != ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty))
-                                    && !(appt.StartDate != outlookAppt.Start)) // Start times need to match
-                                    if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
-                                        changed = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
+                            if (((appt.street == null) ? string.Empty : appt.street.Trim()) == ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim())
+                                && AllNames(appt.firstName, appt.lastName, appt.companyName) == subjLine.OSubject)
+                                if (((appt.comment == null) ? string.Empty : appt.comment.Trim()) == ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty)
+                                    && appt.StartDate == outlookAppt.Start) // Start times need to match
+                                    if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
+                                        changed = appt.appointmentColor.ToArgb() != isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
                             break;
                         default:
                             changed = true;
@@ -1444,20 +1444,20 @@ namespace System.Windows.Forms.Calendar
                                 // A non-empty comment is compared after trimming both sides and
                                 // removing line breaks from the body.
                                 if (!((string.IsNullOrEmpty(appt.comment)) ? !string.IsNullOrEmpty(outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim()) : appt.comment.Trim() != outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim())
-                                    && !(appt.StartDate != outlookAppt.Start)) // Start times need to match
-                                    if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
+                                    && appt.StartDate == outlookAppt.Start) // Start times need to match
+                                    if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
                                         if ((appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor))
-                                            && !(appt.companyName.Trim() != subjLine.Cname))
-                                            changed = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()) ? true : false;
+                                            && appt.companyName.Trim() == subjLine.Cname)
+                                            changed = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim());
                             }
                             else
                             {
-                                if (!(((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim()))
-                                    && !(AllNames(appt.firstName, appt.lastName, appt.companyName) != subjLine.OSubject))
-                                    if (!(((appt.comment == null) ? string.Empty : appt.comment.Trim()) != ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty))
-                                        && !(appt.StartDate != outlookAppt.Start)) // Start times need to match
-                                        if (!(appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End))) // End times need to match
-                                            changed = (appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor)) ? false : true;
+                                if (((appt.street == null) ? string.Empty : appt.street.Trim()) == ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim())
+                                    && AllNames(appt.firstName, appt.lastName, appt.companyName) == subjLine.OSubject)
+                                    if (((appt.comment == null) ? string.Empty : appt.comment.Trim()) == ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty)
+                                        && appt.StartDate == outlookAppt.Start) // Start times need to match
+                                        if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
+                                            changed = appt.appointmentColor.ToArgb() != isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
                             }
                             break;
                     }
@@ -1475,33 +1475,33 @@ namespace System.Windows.Forms.Calendar
                             // The Google comparison uses plain string inequality with no trimming
                             // or null folding, so a null on one side and an empty string on the
                             // other count as a change.
-                            if (!(appt.street != googleAppt.Location)
-                                && !(appt.firstName != subjLine.Fname)
-                                && !(appt.lastName != subjLine.Lname)
-                                && !(appt.companyName != subjLine.Cname)
-                                && !(appt.comment != googleAppt.Description))
-                                if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
-                                    if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
+                            if (appt.street == googleAppt.Location
+                                && appt.firstName == subjLine.Fname
+                                && appt.lastName == subjLine.Lname
+                                && appt.companyName == subjLine.Cname
+                                && appt.comment == googleAppt.Description)
+                                if (appt.StartDate == ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date))) // Start times need to match
+                                    if (appt.EndDate == ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1))) // End times need to match
                                         changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             break;
                         default:
                             changed = true;
                             if (appt.imported)
                             {
-                                if (!(appt.companyName != subjLine.Cname)
-                                    && !(appt.comment != googleAppt.Description))
-                                    if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
-                                        if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
+                                if (appt.companyName == subjLine.Cname
+                                    && appt.comment == googleAppt.Description)
+                                    if (appt.StartDate == ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date))) // Start times need to match
+                                        if (appt.EndDate == ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1))) // End times need to match
                                             changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             }
                             else
                             {
-                                if (!(appt.street != googleAppt.Location)
-                                && !(appt.firstName != subjLine.Fname)
-                                && !(appt.lastName != subjLine.Lname)
-                                && !(appt.comment != googleAppt.Description))
-                                    if (!(appt.StartDate != ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date)))) // Start times need to match
-                                        if (!(appt.EndDate != ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1)))) // End times need to match
+                                if (appt.street == googleAppt.Location
+                                && appt.firstName == subjLine.Fname
+                                && appt.lastName == subjLine.Lname
+                                && appt.comment == googleAppt.Description)
+                                    if (appt.StartDate == ((googleAppt.Start.Date == null) ? googleAppt.Start.DateTime.Value : Convert.ToDateTime(googleAppt.Start.Date))) // Start times need to match
+                                        if (appt.EndDate == ((googleAppt.End.Date == null) ? googleAppt.End.DateTime.Value : Convert.ToDateTime(googleAppt.End.Date).AddSeconds(-1))) // End times need to match
                                             changed = isColorChangedGoogle(appt.googlecolorid, googleAppt.ColorId);
                             }
                             break;
