@@ -1294,7 +1294,7 @@ namespace System.Windows.Forms.Calendar
             return ret;
         }
 
-        private int isColorChangedOutlook(AppointmentItem app, int apptcolor, string groupguid, Color groupColor)
+        private int GetOutlookColorArgb(AppointmentItem app, int apptcolor, string groupguid, Color groupColor)
         {
             int nearestColorArgb = default(int);
             double threshold = 500.0;
@@ -1433,7 +1433,7 @@ namespace System.Windows.Forms.Calendar
                                 if (((appt.comment == null) ? string.Empty : appt.comment.Trim()) == ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty)
                                     && appt.StartDate == outlookAppt.Start) // Start times need to match
                                     if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
-                                        changed = appt.appointmentColor.ToArgb() != isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
+                                        changed = appt.appointmentColor.ToArgb() != GetOutlookColorArgb(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
                             break;
                         default:
                             changed = true;
@@ -1446,7 +1446,7 @@ namespace System.Windows.Forms.Calendar
                                 if (!((string.IsNullOrEmpty(appt.comment)) ? !string.IsNullOrEmpty(outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim()) : appt.comment.Trim() != outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim())
                                     && appt.StartDate == outlookAppt.Start) // Start times need to match
                                     if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
-                                        if ((appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor))
+                                        if ((appt.appointmentColor.ToArgb() == GetOutlookColorArgb(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor))
                                             && appt.companyName.Trim() == subjLine.Cname)
                                             changed = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim());
                             }
@@ -1457,7 +1457,7 @@ namespace System.Windows.Forms.Calendar
                                     if (((appt.comment == null) ? string.Empty : appt.comment.Trim()) == ((outlookAppt.Body != null) ? outlookAppt.Body.Replace(Environment.NewLine, string.Empty).Trim() : string.Empty)
                                         && appt.StartDate == outlookAppt.Start) // Start times need to match
                                         if (appt.EndDate == (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End)) // End times need to match
-                                            changed = appt.appointmentColor.ToArgb() != isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
+                                            changed = appt.appointmentColor.ToArgb() != GetOutlookColorArgb(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor);
                             }
                             break;
                     }
@@ -1537,13 +1537,13 @@ namespace System.Windows.Forms.Calendar
                 var test1 = (string.IsNullOrEmpty(appt.comment)) ? !string.IsNullOrEmpty(outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim()) : appt.comment.Trim() != outlookAppt.Body?.Replace(Environment.NewLine, string.Empty).Trim();
                 var test2 = appt.StartDate != outlookAppt.Start; // Start times need to match
                 var test3 = appt.EndDate != (outlookAppt.AllDayEvent ? outlookAppt.End.AddSeconds(-1) : outlookAppt.End); // End times need to match
-                var test4 = !(appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor));
+                var test4 = !(appt.appointmentColor.ToArgb() == GetOutlookColorArgb(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor));
                 var test5 = appt.companyName.Trim() != outlookAppt.Subject;
                 var test6 = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim());
             }
             else
             {
-                var test1 = !(appt.appointmentColor.ToArgb() == isColorChangedOutlook(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor));
+                var test1 = !(appt.appointmentColor.ToArgb() == GetOutlookColorArgb(outlookAppt, appt.appointmentColor.ToArgb(), appt.groupGUID, groupApptColor));
                 var test2 = ((appt.street == null) ? string.Empty : appt.street.Trim()) != ((outlookAppt.Location == null) ? string.Empty : outlookAppt.Location.Trim());
                 var test3 = appt.firstName.Trim() != subjLine.Fname.Trim();
                 var test4 = appt.lastName.Trim() != subjLine.Lname.Trim();
